@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace PDF2Printer.Tests
+{
+    /// <summary>
+    /// The conversion through EdlController and the converter in EDL/ beside the program.
+    /// </summary>
+    public class EdlControllerTests : IDisposable
+    {
+        private readonly string m_output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xps");
+
+        public EdlControllerTests()
+        {
+            // An earlier test may have closed the log; this run writes none.
+            Logger.Init(new ArgParser(new[] { "/T", "None" }));
+        }
+
+        public void Dispose()
+        {
+            File.Delete(m_output);
+        }
+
+        private ArgParser Args(string source, params string[] more)
+        {
+            string[] basic = { "/S", Path.GetFullPath(source), "/D", m_output };
+            string[] all = new string[basic.Length + more.Length];
+            basic.CopyTo(all, 0);
+            more.CopyTo(all, basic.Length);
+            return new ArgParser(all);
+        }
+
+        [Fact]
+        public void ConvertsPdfToXpsWithPageCountAndProgress()
+        {
+            EdlController edl = new EdlController();
+            TextWriter stdout = Console.Out;
+            StringWriter printed = new StringWriter();
+            Console.SetOut(printed);
+            ErrorCode result;
+            try
+            {
+                result = edl.RunJob(Args("two-pages.pdf"));
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+
+            Assert.Equal(ErrorCode.Success, result);
+            Assert.True(File.Exists(m_output));
+            Assert.Equal(2, edl.GetTotalPages());
+            Assert.Equal(new[] { "50", "100" },
+                printed.ToString().Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        [Fact]
+        public void MissingConfigurationIsRefused()
+        {
+            Assert.Equal(ErrorCode.MissingConfig, new EdlController().RunJob(Args("two-pages.pdf", "/C", "absent")));
+        }
+
+        [Fact]
+        public void ConverterFailureIsPassedOn()
+        {
+            string notPdf = Path.GetTempFileName();
+            File.WriteAllText(notPdf, "not a PDF");
+
+            ErrorCode result = new EdlController().RunJob(Args(notPdf));
+            File.Delete(notPdf);
+
+            Assert.NotEqual(ErrorCode.Success, result);
+            Assert.NotEqual(ErrorCode.EdlException, result);
+        }
+    }
+}
