@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace PDF2Printer.Tests
@@ -24,11 +25,7 @@ namespace PDF2Printer.Tests
 
         private ArgParser Args(string source, params string[] more)
         {
-            string[] basic = { "/S", Path.GetFullPath(source), "/D", m_output };
-            string[] all = new string[basic.Length + more.Length];
-            basic.CopyTo(all, 0);
-            more.CopyTo(all, basic.Length);
-            return new ArgParser(all);
+            return new ArgParser(new[] { "/S", Path.GetFullPath(source), "/D", m_output }.Concat(more).ToArray());
         }
 
         [Fact]
