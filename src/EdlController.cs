@@ -100,10 +100,11 @@ namespace PDF2Printer
                     ripDll);
                 edlParams.AppendFormat("edlpspdfoutdll=\"{0}\" ",
                     outputDll);
+                // The converter runs in the EDL folder, so relative paths are resolved here first.
                 edlParams.AppendFormat("inputfile=\"{0}\" ",
-                    args.Input);
+                    Path.GetFullPath(args.Input));
                 edlParams.AppendFormat("outputfile=\"{0}\" ",
-                    args.Output);
+                    Path.GetFullPath(args.Output));
                 edlParams.AppendFormat("temp=\"{0}\" ",
                     tempDir);
                 // The system font map is rebuilt only when no fontmap file exists yet, so 1 is
@@ -138,8 +139,10 @@ namespace PDF2Printer
                     return ret;
                 }
 
-                // Start to read the standard output (for EDL's progress)
+                // Start to read the standard output (for EDL's progress), and drain the standard
+                // error so the converter never blocks on a full pipe.
                 m_process.BeginOutputReadLine();
+                m_process.BeginErrorReadLine();
                 m_process.WaitForExit();
 
                 Logger.Log("EDL finished converting.");

@@ -72,7 +72,7 @@ namespace PDF2Printer
             }
 
             // Setup thread to check for cancelling signal
-            Thread waitThread = new Thread(WaitForCloseSignal);
+            Thread waitThread = new Thread(WaitForCloseSignal) { IsBackground = true };
             waitThread.Start();
 
             // Check if printer is valid
@@ -101,7 +101,7 @@ namespace PDF2Printer
             // Print Xps
             // PDF2Printer
             // /////////////////////////////////////////////////////////
-            var xpsUri = new Uri(argParser.Output, UriKind.Absolute);
+            var xpsUri = new Uri(Path.GetFullPath(argParser.Output), UriKind.Absolute);
 
             var retTicket = Printer.GenerateTickets(xpsUri);
             if (retTicket != ErrorCode.Success)

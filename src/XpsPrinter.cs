@@ -153,15 +153,14 @@ namespace PDF2Printer
                         }
 
                         PrintTicket pageTicket = new PrintTicket();
-                        // The search starts at the first enum value and advances while each
-                        // successive value is offered by the printer.
+                        // The search starts at the first enum value and advances until a value
+                        // offered by the printer is found.
                         PageMediaSizeName supportedMediaName = PageMediaSizeName.ISOA0;
 
                         // Remove unsupported media sizes
                         var pageIter = m_selectedPrintQueue.GetPrintCapabilities().PageMediaSizeCapability.GetEnumerator();
-                        // This stops at the first size the printer lacks, so supportedMediaName
-                        // ends at that gap. PageMediaSize is then built from it with the page's
-                        // own width and height.
+                        // This stops at the first size the printer offers. PageMediaSize is then
+                        // built from it with the page's own width and height.
                         while ((int)supportedMediaName <= LastMediaSizeNameValue)
                         {
                             bool mediaNotSupported = true;
@@ -177,13 +176,13 @@ namespace PDF2Printer
                                     }
                                 }
                             }
-                            if (mediaNotSupported)
+                            if (!mediaNotSupported)
                             {
                                 break;
                             }
                             supportedMediaName++;
                             // The capability enumerator is reused for every candidate size, so it
-                            // is rewound after each match.
+                            // is rewound after each miss.
                             pageIter.Reset();
                         }
 
@@ -206,6 +205,13 @@ namespace PDF2Printer
             {
                 Logger.Log("Exception: " + ex.Message);
                 return ErrorCode.TicketException;
+            }
+            finally
+            {
+                if (m_xpsDoc != null)
+                {
+                    m_xpsDoc.Close();
+                }
             }
 
             return ErrorCode.Success;
@@ -231,8 +237,7 @@ namespace PDF2Printer
 
                 Logger.Log("Sending document to " + m_selectedPrintQueue.Name + "...");
 
-                // The document is reopened here because the instance from GenerateTickets is
-                // replaced, not reused.
+                // The document is reopened here because GenerateTickets closes its instance.
                 m_xpsDoc = new XpsDocument(xpsUri.LocalPath, FileAccess.Read);
                 FixedDocumentSequence fixedDocumentSequence = m_xpsDoc.GetFixedDocumentSequence();
                 string xpsName = Path.GetFileNameWithoutExtension(xpsUri.LocalPath);

@@ -53,6 +53,19 @@ namespace PDF2Printer.Tests
         }
 
         [Fact]
+        public void RelativePathsAreTakenFromTheCurrentFolder()
+        {
+            string output = Path.GetRandomFileName() + ".xps";
+
+            ErrorCode result = new EdlController().RunJob(new ArgParser(new[] { "/S", "two-pages.pdf", "/D", output }));
+            bool written = File.Exists(output);
+            File.Delete(output);
+
+            Assert.Equal(ErrorCode.Success, result);
+            Assert.True(written);
+        }
+
+        [Fact]
         public void MissingConfigurationIsRefused()
         {
             Assert.Equal(ErrorCode.MissingConfig, new EdlController().RunJob(Args("two-pages.pdf", "/C", "absent")));
