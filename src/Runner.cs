@@ -141,7 +141,7 @@ namespace PDF2Printer
                 cancelWaitHandle.WaitOne();
                 Edl.CancelJob();
                 Logger.Log("Job has been aborted.");
-                Environment.Exit(3006);
+                Environment.Exit((int)ErrorCode.JobAborted);
             }
             catch (WaitHandleCannotBeOpenedException)
             {
@@ -155,7 +155,7 @@ namespace PDF2Printer
                     cancelWaitHandle.WaitOne();
                     Edl.CancelJob();
                     Logger.Log("Job has been aborted.");
-                    Environment.Exit(3006);
+                    Environment.Exit((int)ErrorCode.JobAborted);
                 }
                 catch (WaitHandleCannotBeOpenedException)
                 {
