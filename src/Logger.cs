@@ -64,15 +64,15 @@ namespace PDF2Printer
 
             const string logExtension = ".log";
 
-            string logDirName;
+            string logFileName;
 
             if (args.IsOutputValid())
             {
-                logDirName = Path.GetFileNameWithoutExtension(args.Output) + "-" + dateTime + "-" + processId + logExtension;
+                logFileName = Path.GetFileNameWithoutExtension(args.Output) + "-" + dateTime + "-" + processId + logExtension;
             }
             else
             {
-                logDirName = "PDF2Printer-" + dateTime + "-" + processId + logExtension;
+                logFileName = "PDF2Printer-" + dateTime + "-" + processId + logExtension;
             }
             
 
@@ -98,7 +98,7 @@ namespace PDF2Printer
                 // CodeBase is a file URI, so LocalPath turns it into the directory holding the
                 // executable.
                 Uri uri = new Uri(Assembly.GetExecutingAssembly().CodeBase, UriKind.RelativeOrAbsolute);
-                logPath = global::System.IO.Path.GetDirectoryName(uri.LocalPath) + "\\" + logDirName;
+                logPath = Path.GetDirectoryName(uri.LocalPath) + "\\" + logFileName;
             }
             else
             {
@@ -111,7 +111,7 @@ namespace PDF2Printer
                     return ErrorCode.LogFileGiven;
                 }
 
-                logPath = logPath + "\\" + logDirName;
+                logPath = logPath + "\\" + logFileName;
             }
 
             // A same-named leftover is replaced, not appended to.
@@ -142,7 +142,7 @@ namespace PDF2Printer
             string extension = Path.GetExtension(logFile);
 
             // An existing directory named like "x.log" still counts as a directory, not a file.
-            if (Directory.Exists((logFile)))
+            if (Directory.Exists(logFile))
             {
                 return false;
             }
