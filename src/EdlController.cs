@@ -83,14 +83,14 @@ namespace PDF2Printer
 
                 // This builds a random 8-character temp directory name, so concurrent runs don't
                 // share converter scratch space.
-                string hashTable = "abcdefghijklmnopqrstuvwxyz0123456789";
-                char[] hashChars = new char[8];
-                for (int i = 0; i < hashChars.Length; i++)
+                string tempNameAlphabet = "abcdefghijklmnopqrstuvwxyz0123456789";
+                char[] tempNameChars = new char[8];
+                for (int i = 0; i < tempNameChars.Length; i++)
                 {
-                    hashChars[i] = hashTable[random.Next(hashTable.Length)];
+                    tempNameChars[i] = tempNameAlphabet[random.Next(tempNameAlphabet.Length)];
                 }
-                const string tempFolder = "edltmp-";
-                string tempDir = tempFolder + new string(hashChars);
+                const string tempFolderPrefix = "edltmp-";
+                string tempDir = tempFolderPrefix + new string(tempNameChars);
 
                 edlParams.AppendFormat("pipeline=\"{0}.ppl\" ",
                     configPath);
