@@ -74,7 +74,7 @@ namespace PDF2Printer
 
                     using (XmlReader ticketXml = XmlReader.Create(ticketStream))
                     {
-                        bool stillHaveTickets = true;
+                        bool foundJobPermissions = true;
 
                         // This scans each psf:ParameterInit until its first attribute names the
                         // permissions parameter. If none is found, it stops at EOF and printing is
@@ -83,21 +83,21 @@ namespace PDF2Printer
                         {
                             ticketXml.ReadToFollowing("psf:ParameterInit");
                             ticketXml.MoveToFirstAttribute();
-                            string findingJobPermissions = ticketXml.Value;
+                            string parameterName = ticketXml.Value;
 
-                            if (String.Equals(findingJobPermissions, "gg:JobPermissions"))
+                            if (String.Equals(parameterName, "gg:JobPermissions"))
                             {
                                 break;
                             }
 
                             if (ticketXml.EOF)
                             {
-                                stillHaveTickets = false;
+                                foundJobPermissions = false;
                                 break;
                             }
                         }
 
-                        if (stillHaveTickets)
+                        if (foundJobPermissions)
                         {
                             ticketXml.ReadToFollowing("psf:Value");
                             int permissions = ticketXml.ReadElementContentAsInt();
@@ -158,17 +158,17 @@ namespace PDF2Printer
                         PageMediaSizeName supportedMediaName = PageMediaSizeName.ISOA0;
 
                         // Remove unsupported media sizes
-                        var pageIter = m_selectedPrintQueue.GetPrintCapabilities().PageMediaSizeCapability.GetEnumerator();
+                        var mediaSizeIter = m_selectedPrintQueue.GetPrintCapabilities().PageMediaSizeCapability.GetEnumerator();
                         // This stops at the first size the printer offers. PageMediaSize is then
                         // built from it with the page's own width and height.
                         while ((int)supportedMediaName <= LastMediaSizeNameValue)
                         {
                             bool mediaNotSupported = true;
-                            while (pageIter.MoveNext())
+                            while (mediaSizeIter.MoveNext())
                             {
-                                if (pageIter.Current.PageMediaSizeName.HasValue)
+                                if (mediaSizeIter.Current.PageMediaSizeName.HasValue)
                                 {
-                                    PageMediaSizeName capabilityItem = pageIter.Current.PageMediaSizeName.Value;
+                                    PageMediaSizeName capabilityItem = mediaSizeIter.Current.PageMediaSizeName.Value;
                                     if (capabilityItem == supportedMediaName)
                                     {
                                         mediaNotSupported = false;
@@ -183,7 +183,7 @@ namespace PDF2Printer
                             supportedMediaName++;
                             // The capability enumerator is reused for every candidate size, so it
                             // is rewound after each miss.
-                            pageIter.Reset();
+                            mediaSizeIter.Reset();
                         }
 
                         // Set the size of the page dependant on the supported size and width and height of the page
